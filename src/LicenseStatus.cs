@@ -1,0 +1,16 @@
+/*
+ * Lists the license states with explicit numbers, leaving 2 unassigned.
+ */
+namespace MelveVo.Plugin.Misc.PDFInvoice;
+
+public enum LicenseStatus
+{
+    Unregistered = 0,
+    Registered = 1,
+    Expired = 3,
+    BadProof = 4,
+    BadSerialNumber = 5,
+    Development = 6,
+    ContactToSupport = 7,
+    TrialExpired = 8
+}
