@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
         private readonly Nop.Core.Infrastructure.INopFileProvider _fileProvider;
         private readonly ICustomFontService _customFontService;
         private readonly PDFInvoiceSettings _pdfInvoiceSettings;
-        private readonly FNSLogger _logger;
+        private readonly ZENDATRALogger _logger;
         #endregion
 
         #region Ctor
@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
             Nop.Core.Infrastructure.INopFileProvider fileProvider,
             ICustomFontService customFontService,
             PDFInvoiceSettings pdfInvoiceSettings,
-            FNSLogger fnsLogger)
+            ZENDATRALogger fnsLogger)
         {
             _notificationService = notificationService;
             _localizationService = localizationService;

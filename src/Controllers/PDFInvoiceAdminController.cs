@@ -182,7 +182,7 @@ public class PDFInvoiceAdminController : BaseAdminController
     private string GetLocalizedPath(string viewName)
     {
 
-        return "~/Plugins/MelveVo.PDFInVoice/Areas/PDFInvoice/Views/Admin/" + viewName + ".cshtml";
+        return "~/Plugins/MelveVo.PDFInvoice/Areas/PDFInvoice/Views/Admin/" + viewName + ".cshtml";
     }
     private void SanitizeTemplateModelHtml(PDFTemplateModel model)
     {

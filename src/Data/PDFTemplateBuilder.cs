@@ -12,10 +12,10 @@ public class PDFTemplateBuilder : NopEntityBuilder<PDFTemplate>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table.WithColumn(nameof(PDFTemplate.Name)).AsString(100).NotNullable()
-             .WithColumn(nameof(PDFTemplate.TemplatePath)).AsString(50).Nullable()
-             .WithColumn(nameof(PDFTemplate.Theme)).AsString(100).Nullable()
-             .WithColumn(nameof(PDFTemplate.ExceptionalStatuses)).AsString(1000).Nullable()
-             .WithColumn(nameof(PDFTemplate.DisplayOrder)).AsInt32().NotNullable().WithDefaultValue(0);
+             .WithColumn(nameof(PDFTemplate.HtmlTemplate)).AsString(int.MaxValue).Nullable()
+             .WithColumn(nameof(PDFTemplate.DateFormat)).AsString(100).Nullable()
+             .WithColumn(nameof(PDFTemplate.PhoneNumberFormat)).AsString(100).Nullable()
+             .WithColumn(nameof(PDFTemplate.AdminComment)).AsString(1000).Nullable();
     }
 
     #endregion

@@ -14,5 +14,5 @@ public interface IPDFTemplateFactory
     Task<PDFTemplateListModel> PreparePDFTemplateListModelAsync(PDFTemplateSearchModel searchModel);
 
     Task<PDFTemplateModel> PreparePDFTemplateModelAsync(PDFTemplateModel model,
-        PDFTemplate pdfTemplate, bool excludeProperties);
+        PDFTemplate pdfTemplate, bool excludeProperties = false);
 }

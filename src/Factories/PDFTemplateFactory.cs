@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
         {
             var result = new List<string>();
 
-            var directoryPath = _fileProvider.MapPath(PluginLog.Folder + "Assets/templates/");
+            var directoryPath = _fileProvider.MapPath(PluginLog.Folder + "Admin/PreConfiguredTemplates/");
 
             if (!_fileProvider.DirectoryExists(directoryPath))
             {
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             };
 
             //add shipment tokens for the delivery template
-            if (model.TemplateTypeId == (int)TemplateType.Delivery)
+            if (model.TemplateTypeId == (int)TemplateType.PackagingSlip)
                 allowedTokens.Add(TokenGroupNames.ShipmentTokens);
 
             //prepare model of allowed tokens
@@ -128,7 +128,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             model.AllowedOrderItemTokens = orderItemTokensString + Environment.NewLine;
 
             //add shipment item tokens for the delivery template
-            if (model.TemplateTypeId == (int)TemplateType.Delivery)
+            if (model.TemplateTypeId == (int)TemplateType.PackagingSlip)
             {
                 orderItemTokensString = string.Join(", ", MessageTokenProviderExtensions.GetListOfAllowedShipmentItemTokens());
                 model.AllowedOrderItemTokens += orderItemTokensString + Environment.NewLine;
@@ -211,9 +211,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
 
             foreach (var phoneNumberFormat in PhoneNumberFormats)
             {
-                var exampleNumber = MessageTokenProviderExtensions.FormatPhoneNumber("1234567890", phoneNumberFormat);
+                var exampleNumber = MessageTokenProviderExtensions.FormatPolishPhone("1234567890", phoneNumberFormat);
                 if (phoneNumberFormat.Contains(';'))
-                    exampleNumber += " / " + MessageTokenProviderExtensions.FormatPhoneNumber("11234567890", phoneNumberFormat);
+                    exampleNumber += " / " + MessageTokenProviderExtensions.FormatPolishPhone("11234567890", phoneNumberFormat);
 
                 model.AvailablePhoneNumberFormats.Add(new SelectListItem
                 {
@@ -333,7 +333,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
         /// <param name="pdfTemplate">PDF template</param>
         /// <param name="excludeProperties">Whether to exclude populating of model properties from the entity</param>
         /// <returns>PDF template model</returns>
-        public virtual async Task<PDFTemplateModel> PreparePDFTemplateModelAsync(PDFTemplateModel model, PDFTemplate pdfTemplate, bool excludeProperties)
+        public virtual async Task<PDFTemplateModel> PreparePDFTemplateModelAsync(PDFTemplateModel model, PDFTemplate pdfTemplate, bool excludeProperties = false)
         {
             if (model == null)
             {
@@ -407,7 +407,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
         /// <summary>
         /// Phone number formats
         /// </summary>
-        private static readonly string[] PhoneNumberFormats = { "+c (g) n", "+c (s) nnn-nn-nn", "(000) 000-0000", "(000) 000-00-00", "000-000-00-00" };
+        private static readonly string[] PhoneNumberFormats = { "+c (g) n", "+c (s) nnn-nn-nn", "(###) ###-####", "(###) ###-##-##", "###-###-##-##" };
 
         #endregion
     }

@@ -29,4 +29,7 @@ public record ConfigureModel : BaseNopModel, ISettingsModel
 
     public LicenseStatus LicenseStatus { get; set; }
     public string TrialPeriodEnd { get; set; } = null!;
+
+    /// <summary>Gets or sets the width of the header table's data cells (named in the Linux rendering note)</summary>
+    public string HeaderTableData_TdWidth { get; set; }
 }

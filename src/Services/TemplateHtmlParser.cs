@@ -222,7 +222,7 @@ public static class TemplateHtmlParser
             foreach (var candidate in all)
             {
                 string rowHtml = ResolveRowHtml(htmlContent, candidate) ?? candidate.OuterHtml;
-                if (templateRegex.IsMatch(rowHtml) && (predicate == null || predicate(rowHtml)))
+                if (templateRegex.Match(rowHtml) is { Success: true, Index: 0 } && (predicate == null || predicate(rowHtml)))
                     return rowHtml;
             }
         }
