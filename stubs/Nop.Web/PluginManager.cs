@@ -40,7 +40,9 @@ public static class PluginManager
         Plugins = !Directory.Exists(folder) ? new List<PluginDescriptor>() : Directory.GetFiles(folder, "plugin.json", SearchOption.AllDirectories).Select(file =>
         {
             var descriptor = JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(file), _json);
-            descriptor.Assembly = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(file), descriptor.FileName));
+            var path = Path.Combine(Path.GetDirectoryName(file), descriptor.FileName);
+            descriptor.Assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == Path.GetFileNameWithoutExtension(path))
+                ?? Assembly.LoadFrom(path);
             descriptor.PluginType = descriptor.Assembly.GetTypes().First(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             return descriptor;
         }).ToList();
