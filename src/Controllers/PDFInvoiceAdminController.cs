@@ -252,12 +252,12 @@ public class PDFInvoiceAdminController : BaseAdminController
         await CheckDependencies();
 
         var template = await _PDFTemplateService.CreateTemplateFromPreconfiguredAsync("SyraDex");
+        if (templateType.HasValue && template != null)
+        {
+            template.TemplateTypeId = templateType.Value;
+        }
         var model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(null, template);
         model.Name = "New Order Invoice";
-        if (templateType.HasValue)
-        {
-            model.TemplateTypeId = templateType.Value;
-        }
 
         await CheckLicenceAndPdfService();
 

@@ -238,7 +238,7 @@ public static partial class MessageTokenProviderExtensions
             var languageService = EngineContext.Current.Resolve<ILanguageService>();
             var language = await languageService.GetLanguageByIdAsync(languageId);
             CultureInfo culture = language != null ? new CultureInfo(language.LanguageCulture) : null;
-            var createdOnStr = FormatDateTime(createdOn, dateFormat, culture, "Order.CreatedOn");
+            var createdOnStr = FormatDateTime(createdOn, dateFormat, culture, "D");
 
             //replace the standard «CreatedOn» token with «DateCreated»
             var createdOnToken = tokens.FirstOrDefault(t => t.Key == "CreatedOn");
@@ -455,9 +455,9 @@ public static partial class MessageTokenProviderExtensions
 
         //item weight and rental dates
         tokens.Add(new Token("Product.Weight", orderItem.ItemWeight?.ToString("0.00") ?? "0.00"));
-        var rentalStartDate = FormatDateTime(orderItem.RentalStartDateUtc, dateFormat, CultureInfo.CurrentCulture, "Product.RentalStartDate");
+        var rentalStartDate = FormatDateTime(orderItem.RentalStartDateUtc, dateFormat, CultureInfo.CurrentCulture, "D");
         tokens.Add(new Token("Product.RentalStartDate", rentalStartDate));
-        var rentalEndDate = FormatDateTime(orderItem.RentalEndDateUtc, dateFormat, CultureInfo.CurrentCulture, "Product.RentalStartDate");
+        var rentalEndDate = FormatDateTime(orderItem.RentalEndDateUtc, dateFormat, CultureInfo.CurrentCulture, "D");
         tokens.Add(new Token("Product.RentalEndDate", rentalEndDate));
     }
 
@@ -491,7 +491,7 @@ public static partial class MessageTokenProviderExtensions
                     .ConvertToUserTime(shipment.CreatedOnUtc, TimeZoneInfo.Utc, await dateTimeHelper.GetCustomerTimeZoneAsync(customer));
                 var language = await languageService.GetLanguageByIdAsync(languageId);
                 var culture = language != null ? new CultureInfo(language.LanguageCulture) : null;
-                createdOnToken = FormatDateTime(createdOn, dateFormat, culture, "Shipment.CreatedOn");
+                createdOnToken = FormatDateTime(createdOn, dateFormat, culture, "D");
             }
         }
         tokens.Add(new Token("Shipment.CreatedOn", createdOnToken));
@@ -547,7 +547,7 @@ public static partial class MessageTokenProviderExtensions
 
         //convert dates dates to a customer timezone and format them
         var createdOn = dateTimeHelper.ConvertToUserTime(orderNote.CreatedOnUtc, TimeZoneInfo.Utc, timeZone ?? TimeZoneInfo.Utc);
-        tokens.Add(new Token("OrderNote.CreatedOn", FormatDateTime(createdOn, dateFormat, culture, "OrderNote.CreatedOn")));
+        tokens.Add(new Token("OrderNote.CreatedOn", FormatDateTime(createdOn, dateFormat, culture, "D")));
         tokens.Add(new Token("OrderNote.Note", orderService.FormatOrderNoteText(orderNote), true));
     }
 

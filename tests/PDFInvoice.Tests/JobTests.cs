@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.PDFInvoice.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -246,6 +247,7 @@ public class JobTests(SharedHost shared)
     {
         var client = Host.Client();
         Assert.Contains("New Order Invoice", await client.GetStringAsync(Templates + "Create"));
+        Assert.Contains("%Shipment.ShipmentNumber%", await client.GetStringAsync(Templates + "Create?templateType=2"));
 
         var response = await client.PostAsync(Templates + "Create",
             TemplateForm("Created", Html("CREATED") + "<script>alert(1)</script>", more: new[] { ("SelectedCustomerRoleIds", "3"), ("save", "save") }));
@@ -455,6 +457,8 @@ public class JobTests(SharedHost shared)
             Assert.All(_products, product => Assert.Contains(product, text));
             Assert.Contains("Unregistered version", text);
             Assert.DoesNotContain("WHOLESALE", text);
+            var noteDate = DateTime.Parse((string)Host.Scalar("SELECT CreatedOnUtc FROM OrderNote"), CultureInfo.InvariantCulture);
+            Assert.Contains(noteDate.ToString("D", new CultureInfo("en-US")), text.ReplaceLineEndings(" "));
 
             await SaveSettingsAsync(client, enabled: false);
             text = await (await client.GetAsync("/Admin/Order/PdfInvoice/1")).PdfTextAsync();
