@@ -1,6 +1,7 @@
 // Stand-in for the nopCommerce host program: registers the host's services, finds the plug-in in
 // Plugins/*/plugin.json, runs its start-up, routes and consumers, installs it on first start,
-// updates it when its version is newer, and serves the admin pages and a refusing licence server.
+// updates it when its version is newer, and serves the admin pages and a refusing licence server;
+// its default HTTP client answers for the libraries' download servers (DownloadServers).
 using System.Reflection;
 using FluentMigrator.Runner;
 using FluentValidation;
@@ -45,7 +46,8 @@ var types = assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.
 
 var services = builder.Services;
 services.AddHttpContextAccessor();
-services.AddHttpClient(NopHttpDefaults.DefaultHttpClient);
+services.AddTransient<DownloadServers>();
+services.AddHttpClient(NopHttpDefaults.DefaultHttpClient).AddHttpMessageHandler<DownloadServers>();
 var mvc = services.AddControllersWithViews(options => options.Filters.Add<ValidationFilter>())
     .AddRazorRuntimeCompilation(options => plugins.ToList().ForEach(p => options.AdditionalReferencePaths.Add(p.Assembly.Location)));
 foreach (var plugin in plugins)

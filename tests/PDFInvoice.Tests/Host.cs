@@ -18,6 +18,9 @@ public sealed class Host : WebApplicationFactory<Program>
     public static readonly string Repo = FindRepo();
     private static readonly string _pluginBuild = Path.Combine(Repo, "stubs", "Nop.Web", "Plugins", "MelveVo.PDFInvoice");
 
+    /// <summary>The folder that setup.sh filled for the host's stand-in of the download servers.</summary>
+    public static readonly string Downloads = Path.Combine(Repo, "stubs", "Nop.Web", "Downloads");
+
     /// <summary>This run's folder of content roots, removed when the shared host stops.</summary>
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "pdfinvoice-tests-" + Environment.ProcessId);
 
@@ -64,7 +67,7 @@ public sealed class Host : WebApplicationFactory<Program>
             Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root);
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("Downloads:Folder", Downloads);
 
     /// <summary>A client as the admin's browser: cookies kept (notifications), redirects not followed.</summary>
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

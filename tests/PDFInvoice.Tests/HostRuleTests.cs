@@ -73,8 +73,8 @@ public class HostRuleTests(SharedHost shared)
         EngineContext.Current.Resolve<IMessageTokenProvider>().AddOrderNoteTokens(tokens, note, EngineContext.Current.Resolve<IOrderService>(),
             EngineContext.Current.Resolve<IDateTimeHelper>(), TimeZoneInfo.Utc, culture, pattern);
 
-        //the fall-back is the default pattern string itself (no nice date)
-        Assert.Equal(expected ?? note.CreatedOnUtc.ToString("OrderNote.CreatedOn", culture), tokens.Single(t => t.Key == "OrderNote.CreatedOn").Value);
+        //the fall-back is the long date pattern
+        Assert.Equal(expected ?? "Tuesday, March 5, 2024", tokens.Single(t => t.Key == "OrderNote.CreatedOn").Value);
         Assert.Equal("Ring twice<br />please", tokens.Single(t => t.Key == "OrderNote.Note").Value);
     }
 

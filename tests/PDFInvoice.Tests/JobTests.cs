@@ -153,7 +153,7 @@ public class JobTests(SharedHost shared)
         Assert.Contains("<span id=\"LicenseStatus\">Unregistered</span>", page);
         Assert.Contains("<span id=\"StoreUrl\">http://localhost/</span>", page);
         Assert.Contains("<span id=\"TrialPeriodEnd\"></span>", page);
-        Assert.Contains("WkHtml to PDF library.", page);
+        Assert.DoesNotContain("WkHtml to PDF library.", page);
         Assert.Contains("On Linux the PDFs are rendered by the wkhtmltopdf command", page);
         Assert.Contains("name=\"Enabled\"", page);
     }
@@ -195,14 +195,27 @@ public class JobTests(SharedHost shared)
     }
 
     [Fact]
-    public async Task DownloadLibraries_OfflineShowsTheDownloadErrors()
+    public async Task DownloadLibraries_FromTheDownloadServers_AnErrorWithoutTheZip()
     {
         var client = Host.Client();
         var page = await client.FollowAsync(await client.PostAsync(Settings + "DownloadLibraries"));
-        Assert.Contains("WkHtml to PDF library.", page);
-        Assert.Contains("TinyMCE library.", page);
-        Assert.DoesNotContain("have been downloaded", page);
-        Assert.True(File.Exists(Path.Combine(Host.PluginFolder, "js", "tinymce", "tinymce.min.js")));
+        Assert.Contains("The libraries have been downloaded.", page);
+        Assert.DoesNotContain("WkHtml to PDF library.", page);
+        Assert.DoesNotContain("TinyMCE library.", page);
+        Assert.True(File.Exists(Path.Combine(Host.PluginFolder, "wkhtmltox", "libwkhtmltox.so")));
+
+        var zip = Directory.GetFiles(Host.Downloads, "wkhtmltox-*.zip", SearchOption.AllDirectories).Single();
+        File.Move(zip, zip + ".away");
+        try
+        {
+            page = await client.FollowAsync(await client.PostAsync(Settings + "DownloadLibraries"));
+            Assert.Contains("WkHtml to PDF library.", page);
+            Assert.DoesNotContain("have been downloaded", page);
+        }
+        finally
+        {
+            File.Move(zip + ".away", zip);
+        }
     }
 
     [Fact]
