@@ -32,6 +32,9 @@ public class SchemaMigration : Migration
     public override void Down()
     {
         DropTables();
+
+        Delete.Table("ZENDATRA_INVOICE_PDF");
+        Delete.Table("ZENDATRA_CUSTOM_FONT");
     }
 
     private void DropTables()
@@ -56,9 +59,9 @@ public class SchemaMigration107 : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table("melvevo_pdfinvoice_di_font").Column("SectionName").Exists())
+        if (!Schema.Table("ZENDATRA_CUSTOM_FONT").Column("SectionName").Exists())
         {
-            Alter.Table("melvevo_pdfinvoice_di_font")
+            Alter.Table("ZENDATRA_CUSTOM_FONT")
                 .AddColumn("SectionName").AsString(50).Nullable();
         }
     }
@@ -74,9 +77,9 @@ public class SchemaMigration113 : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table("melvevo_pdfinvoice_di_font").Column("SectionName").Exists())
+        if (!Schema.Table("ZENDATRA_CUSTOM_FONT").Column("SectionName").Exists())
         {
-            Alter.Table("melvevo_pdfinvoice_di_font")
+            Alter.Table("ZENDATRA_CUSTOM_FONT")
                 .AddColumn("SectionName").AsString(100).Nullable();
         }
     }

@@ -240,11 +240,12 @@ public static partial class MessageTokenProviderExtensions
             CultureInfo culture = language != null ? new CultureInfo(language.LanguageCulture) : null;
             var createdOnStr = FormatDateTime(createdOn, dateFormat, culture, "D");
 
-            //replace the standard «CreatedOn» token with «DateCreated»
-            var createdOnToken = tokens.FirstOrDefault(t => t.Key == "CreatedOn");
+            //replace the standard «Order.CreatedOn» token with the formatted date, also as «Order.DateCreated»
+            var createdOnToken = tokens.FirstOrDefault(t => t.Key == "Order.CreatedOn");
             if (createdOnToken != null)
                 tokens.Remove(createdOnToken);
-            tokens.Add(new Token("DateCreated", createdOnStr));
+            tokens.Add(new Token("Order.CreatedOn", createdOnStr));
+            tokens.Add(new Token("Order.DateCreated", createdOnStr));
         }
 
         var currencyService = EngineContext.Current.Resolve<ICurrencyService>();

@@ -354,7 +354,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                 }
 
 
-                var renderedHtml = pdfTemplate.HtmlTemplate ?? string.Empty;
+                var renderedHtml = (pdfTemplate.HtmlTemplate ?? string.Empty)
+                    .Replace("[[DOCROOT]]", "<style>")
+                    .Replace("[[IMGLINK]]", "</style>");
                 renderedHtml = TemplateHtmlParser.EnsureCompleteDocument(renderedHtml);
 
                 var customFonts = await _customFontService.GetAllActiveFontsAsync(order.StoreId);
@@ -591,10 +593,6 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                         sanitizedHtml,
                         invoiceNormalizedBaseUrl);
                 }
-
-                sanitizedHtml = sanitizedHtml
-                    .Replace("[[DOCROOT]]", "<style>")
-                    .Replace("[[IMGLINK]]", "</style>");
 
                 if (_debugEnabled)
                 {
@@ -950,7 +948,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                 {
                     await _logger.ErrorAsync(
                         $"Converter returned empty result for order {order.Id}. Messages: {string.Join(" | ", converterMessages)}");
-                    pdfBytes = Array.Empty<byte>();
+                    throw new InvalidOperationException($"Converter returned empty result for order {order.Id}.");
                 }
 
                 if (_debugEnabled)

@@ -89,7 +89,8 @@ public static class TemplateHtmlParser
 
         result = EnsureCompleteDocument(result);
 
-        if (!result.TrimStart().StartsWith("<html", StringComparison.OrdinalIgnoreCase))
+        if (!result.TrimStart().StartsWith("<html", StringComparison.OrdinalIgnoreCase) &&
+            !result.TrimStart().StartsWith("<!doctype", StringComparison.OrdinalIgnoreCase))
             result = "<html>" + result;
 
         return result;
@@ -109,7 +110,7 @@ public static class TemplateHtmlParser
         {
             int bodyCloseIdx = htmlContent.IndexOf("</body>", bodyIdx, StringComparison.OrdinalIgnoreCase);
             int bodyEnd = bodyCloseIdx > bodyIdx ? bodyCloseIdx : htmlContent.Length;
-            if (htmlContent.IndexOf("<head", bodyIdx, bodyEnd - bodyIdx, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (htmlContent.IndexOf("<head", 0, bodyEnd, StringComparison.OrdinalIgnoreCase) >= 0)
                 return htmlContent;
 
             int bodyTagCloseIdx = htmlContent.IndexOf('>', bodyIdx);
@@ -385,9 +386,12 @@ public static class TemplateHtmlParser
             var quote = match.Groups[1].Value;
             var rawUrl = match.Groups[2].Value;
 
-            // Skip absolute URLs, data URIs and anchors
+            // Skip absolute and protocol-relative URLs, mail and phone links, data URIs and anchors
             if (rawUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                 rawUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+                rawUrl.StartsWith("//") ||
+                rawUrl.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) ||
+                rawUrl.StartsWith("tel:", StringComparison.OrdinalIgnoreCase) ||
                 rawUrl.StartsWith("data:", StringComparison.OrdinalIgnoreCase) ||
                 rawUrl.StartsWith("#"))
                 return original;

@@ -54,6 +54,7 @@ public class JobTests(SharedHost shared)
         var installed = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Host.Root, "App_Data", "plugins.json")));
         Assert.Equal("1.13", installed["MelveVo.PDFInvoice"]);
         Assert.Equal(2L, Host.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('ZENDATRA_INVOICE_PDF', 'ZENDATRA_CUSTOM_FONT')"));
+        Assert.Equal(1L, Host.Scalar("SELECT COUNT(*) FROM pragma_table_info('ZENDATRA_CUSTOM_FONT') WHERE name = 'SectionName'"));
         Assert.Equal(1L, Host.Scalar("SELECT COUNT(*) FROM ZENDATRA_INVOICE_PDF WHERE Name = 'SyraDex' AND TemplateTypeId = 1 AND Published = 1 AND StoreId = 1 AND LanguageId = 1"));
         Assert.Equal("113", Setting("pdfinvoicesettings.version"));
         Assert.Equal("PDF invoice", Host.Scalar("SELECT ResourceValue FROM LocaleStringResource WHERE ResourceName = 'admin.melvevo.plugin.misc.pdfinvoice.title'"));
@@ -88,7 +89,7 @@ public class JobTests(SharedHost shared)
     }
 
     [Fact]
-    public async Task Uninstall_RemovesResourcesAndActivityTypes()
+    public async Task Uninstall_RemovesResourcesActivityTypesAndTables()
     {
         var host = new Host();
         try
@@ -98,6 +99,7 @@ public class JobTests(SharedHost shared)
             Assert.Equal(0L, host.Scalar("SELECT COUNT(*) FROM LocaleStringResource WHERE ResourceName LIKE 'admin.melvevo.%' OR ResourceName LIKE 'admin.zendatra.%' OR ResourceName LIKE 'plugins.melvevo.%' OR ResourceName LIKE 'admin.pdfinvoice.%' OR ResourceName LIKE 'plugins.fn.%'"));
             Assert.Equal(1L, host.Scalar("SELECT COUNT(*) FROM LocaleStringResource WHERE ResourceName = 'admin.configuration.updated'"));
             Assert.Equal(0L, host.Scalar("SELECT COUNT(*) FROM ActivityLogType"));
+            Assert.Equal(0L, host.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name LIKE 'ZENDATRA%'"));
             Assert.DoesNotContain("MelveVo.PDFInvoice", File.ReadAllText(Path.Combine(host.Root, "App_Data", "plugins.json")));
         }
         finally
@@ -473,6 +475,13 @@ public class JobTests(SharedHost shared)
             var noteDate = DateTime.Parse((string)Host.Scalar("SELECT CreatedOnUtc FROM OrderNote"), CultureInfo.InvariantCulture);
             Assert.Contains(noteDate.ToString("D", new CultureInfo("en-US")), text.ReplaceLineEndings(" "));
 
+            Host.Execute("UPDATE ZENDATRA_INVOICE_PDF SET DateFormat = 'yyyy-MM-dd' WHERE Name = 'SyraDex'");
+            Host.Execute("UPDATE Address SET Company = 'Steve [[DOCROOT]] Company' WHERE Id = 1");
+            text = await (await client.GetAsync("/Admin/Order/PdfInvoice/1")).PdfTextAsync();
+            Assert.Matches(@"Date: \d{4}-\d{2}-\d{2}", text);
+            Assert.Contains("Steve [[DOCROOT]] Company", text);
+            Assert.All(_products, product => Assert.Contains(product, text));
+
             await SaveSettingsAsync(client, enabled: false);
             text = await (await client.GetAsync("/Admin/Order/PdfInvoice/1")).PdfTextAsync();
             Assert.Contains("Order #1001", text);
@@ -480,6 +489,8 @@ public class JobTests(SharedHost shared)
         }
         finally
         {
+            Host.Execute("UPDATE ZENDATRA_INVOICE_PDF SET DateFormat = NULL WHERE Name = 'SyraDex'");
+            Host.Execute("UPDATE Address SET Company = 'Steve Company' WHERE Id = 1");
             await SaveSettingsAsync(client, enabled: false);
             await client.PostAsync(Templates + "Delete", ("id", restricted.ToString()));
         }
