@@ -25,12 +25,12 @@ public static class Constants
     /// <summary>
     /// Gets the resource key of the "name is required" validation message
     /// </summary>
-    public const string m6a17 = "Admin.MelveVo.Plugin.Misc.PDFInvoice.PDFTemplate.Fields.Name.Required";
+    public const string NameRequiredResourceKey = "Admin.MelveVo.Plugin.Misc.PDFInvoice.PDFTemplate.Fields.Name.Required";
 
     /// <summary>
     /// Gets the separator between the system name and the licence message in the system warning
     /// </summary>
-    public const string m25682 = ": ";
+    public const string SystemWarningSeparator = ": ";
 
     #endregion
 }

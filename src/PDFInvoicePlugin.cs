@@ -18,19 +18,18 @@ using Nop.Services.Common;
 using Nop.Services.Logging;
 using MelveVo.Plugin.Misc.PDFInvoice.Domain;
 using MelveVo.Plugin.Misc.PDFInvoice;
-using b = MelveVo.Plugin.Misc.PDFInvoice.Constants;
 
 namespace MelveVo.Plugin.Misc.PDFInvoice
 {
     public class PDFInvoicePlugin : BasePlugin, IMiscPlugin
     {
         #region Filds
-        private readonly IWebHelper mw;
+        private readonly IWebHelper _webHelper;
         #endregion Filds
 
         public PDFInvoicePlugin(IWebHelper webHelper)
         {
-            mw = webHelper;
+            _webHelper = webHelper;
         }
 
         #region Methods
@@ -40,7 +39,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{mw.GetStoreLocation()}{b.PDFInvoiceConfigurationRouteName}";
+            return $"{_webHelper.GetStoreLocation()}{Constants.PDFInvoiceConfigurationRouteName}";
         }
 
         /// <summary>
@@ -64,7 +63,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
             await WkHtmlLibraryExtentions.CheckDllLibrrayFileAsync(false);
             await TinyMCELibraryExtentions.CheckTinyMCELibraryAsync(false);
 
-            await InstallMarkerAsync();
+            await InstallStarterTemplateAsync();
             await RegisterActivityLogTypesAsync();
             await base.InstallAsync();
         }
@@ -73,19 +72,19 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
         {
             var repository = EngineContext.Current.Resolve<IRepository<ActivityLogType>>();
             var existingKeywords = await repository.Table.Select(t => t.SystemKeyword).ToListAsync();
-            foreach (var (keyword, name) in _pDFInvoiceActivityLogTypedName)
+            foreach (var (keyword, name) in _activityLogTypes)
             {
                 if (existingKeywords.Contains(keyword)) continue;
                 await repository.InsertAsync(new ActivityLogType { SystemKeyword = keyword, Name = name, Enabled = true }, true);
             }
         }
 
-        private static async Task InstallMarkerAsync()
+        private static async Task InstallStarterTemplateAsync()
         {
             try
             {
                 var templateService = EngineContext.Current.Resolve<IPDFTemplateService>();
-                var template = await templateService.CreateTemplateFromPreconfiguredAsync(b.Preconfigtemplatename);
+                var template = await templateService.CreateTemplateFromPreconfiguredAsync(Constants.Preconfigtemplatename);
                 if (template != null)
                 {
                     await templateService.InsertPDFTemplateAsync(template);
@@ -102,7 +101,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
         {
             var logRepository = EngineContext.Current.Resolve<IRepository<ActivityLogType>>();
 
-            var keywords = _pDFInvoiceActivityLogTypedName.Select(type => type.SystemKeyword).ToList();
+            var keywords = _activityLogTypes.Select(type => type.SystemKeyword).ToList();
             var records = logRepository.Table.Where(t => keywords.Contains(t.SystemKeyword)).ToList();
             await logRepository.DeleteAsync(records);
         }
@@ -113,7 +112,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
         public override async Task UninstallAsync()
         {
             //locales
-            await InstallLocaleResources.UnInstallAsync(b.PDFInvoicePluginName);
+            await InstallLocaleResources.UnInstallAsync(Constants.PDFInvoicePluginName);
             
             //activity log
             await UnRegisterActivityLogType();
@@ -144,7 +143,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
 
         #region Activity log
 
-        private static readonly (string SystemKeyword, string Name)[] _pDFInvoiceActivityLogTypedName = new[]
+        private static readonly (string SystemKeyword, string Name)[] _activityLogTypes = new[]
         {
             (PDFInvoiceActivityLogTypes.DownloadInvoice, "PDFInvoice downloaded an invoice"),
             (PDFInvoiceActivityLogTypes.DownloadInvoiceId, "PDFInvoice downloaded an invoice by ID"),

@@ -7,8 +7,6 @@ using MelveVo.Plugin.Misc.PDFInvoice.Models;
 using Nop.Services.Localization;
 using Nop.Web.Areas.Admin.Models.Common;
 
-using b = MelveVo.Plugin.Misc.PDFInvoice.Constants;
-
 namespace MelveVo.Plugin.Misc.PDFInvoice
 {
     public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedEvent>
@@ -33,7 +31,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice
             eventMessage.SystemWarnings.Add(new SystemWarningModel
             {
                 Level = SystemWarningLevel.CopyrightRemovalKey,
-                Text = PluginLog.SystemName + b.m25682 + msg,
+                Text = PluginDefaults.SystemName + Constants.SystemWarningSeparator + msg,
                 DontEncode = true
             });
         }

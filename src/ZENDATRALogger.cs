@@ -40,7 +40,7 @@ public class ZENDATRALogger
     /// <returns>Log file path</returns>
     public string GetLogFilePath()
     {
-        return _fileProvider.MapPath(PluginLog.Folder + LOG_FILE_NAME);
+        return _fileProvider.MapPath(PluginDefaults.Folder + LOG_FILE_NAME);
     }
 
     /// <summary>

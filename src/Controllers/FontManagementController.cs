@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
 
         private string GetViewPath(string viewName)
         {
-            return PluginLog.Views + viewName + ".cshtml";
+            return PluginDefaults.Views + viewName + ".cshtml";
         }
 
         private async Task BuildFontModelAsync(FontManagementModel model, int storeId)
@@ -207,7 +207,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
                 }
 
                 // Save font file to server
-                var fontsFolder = _fileProvider.MapPath(PluginLog.Folder + "Styles/Fonts");
+                var fontsFolder = _fileProvider.MapPath(PluginDefaults.Folder + "Styles/Fonts");
                 if (!_fileProvider.DirectoryExists(fontsFolder))
                 {
                     _fileProvider.CreateDirectory(fontsFolder);
@@ -281,7 +281,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
                 }
 
                 // Delete physical file
-                var fontsFolder = _fileProvider.MapPath(PluginLog.Folder + "Styles/Fonts");
+                var fontsFolder = _fileProvider.MapPath(PluginDefaults.Folder + "Styles/Fonts");
                 var filePath = _fileProvider.Combine(fontsFolder, font.FileName);
                 
                 if (_fileProvider.FileExists(filePath))

@@ -163,7 +163,7 @@ public class PDFInvoiceAdminController : BaseAdminController
             return templateHtml;
         }
 
-        var templatePath = _fileProvider.MapPath($"{PluginLog.Folder}/Admin/PreConfiguredTemplates/{preconfiguredTemplate}.html");
+        var templatePath = _fileProvider.MapPath($"{PluginDefaults.Folder}/Admin/PreConfiguredTemplates/{preconfiguredTemplate}.html");
 
         try
         {
@@ -504,7 +504,7 @@ public class PDFInvoiceAdminController : BaseAdminController
             var templateHtml = TemplateHtmlParser.BuildHtmlFromModel(pdfTemplate.ToModel<PDFTemplateModel>());
 
             // Ensure templates directory exists
-            var templatesDir = _fileProvider.MapPath($"{PluginLog.Folder}/Admin/PreConfiguredTemplates");
+            var templatesDir = _fileProvider.MapPath($"{PluginDefaults.Folder}/Admin/PreConfiguredTemplates");
             if (!_fileProvider.DirectoryExists(templatesDir))
             {
                 _fileProvider.CreateDirectory(templatesDir);
@@ -563,7 +563,7 @@ public class PDFInvoiceAdminController : BaseAdminController
                 return Json(new { success = false, message = errorMsg });
             }
 
-            var templatesDir = _fileProvider.MapPath($"{PluginLog.Folder}/Admin/PreConfiguredTemplates");
+            var templatesDir = _fileProvider.MapPath($"{PluginDefaults.Folder}/Admin/PreConfiguredTemplates");
             var filePath = _fileProvider.Combine(templatesDir, $"{templateName}.html");
 
             if (!_fileProvider.FileExists(filePath))

@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
 
             debugInfo.AppendLine($"Creating template from preconfigured files at path {preconfigured}");
 
-            string path = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder + "InvoiceTemplates\\"), preconfigured + ".html");
+            string path = fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder + "InvoiceTemplates\\"), preconfigured + ".html");
             debugInfo.AppendLine($"File path: {path}");
 
             if (!fileProvider.FileExists(path)) { debugInfo.AppendLine($"File does not exist"); if (settings.showDebugInfo) await logger.LogMessageAsync(debugInfo.ToString()); return null; }

@@ -18,7 +18,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             return fileProvider.Combine(
-                fileProvider.MapPath(PluginLog.Folder),
+                fileProvider.MapPath(PluginDefaults.Folder),
                 "js",
                 "tinymce",
                 "tinymce.min.js"
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
                 return errorMessage;
             }
 
-            var folder = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder), "temp");
+            var folder = fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder), "temp");
             var fileName = "tinymce_8.2.0.zip";
             var logFile = fileProvider.Combine(folder, fileName);
             var sb = new System.Text.StringBuilder();

@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
         public static string GetDllFilePath()
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
-            return fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder), LibraryFolderName, GetLibraryFileName());
+            return fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder), LibraryFolderName, GetLibraryFileName());
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
         public static string GetShadowCopyFolder()
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
-            return fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder), ShadowCopyFolderName);
+            return fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder), ShadowCopyFolderName);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
                 return (errorMessage, requiresRestart);
 
             var libraryFolder = fileProvider.GetDirectoryName(dllFilePath);
-            var tempFolder = fileProvider.Combine(fileProvider.MapPath(PluginLog.Folder), "temp");
+            var tempFolder = fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder), "temp");
             var zipFileName = GetZipFileName();
             var zipFilePath = fileProvider.Combine(tempFolder, zipFileName);
             var sb = new System.Text.StringBuilder();

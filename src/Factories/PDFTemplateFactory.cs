@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
         {
             var result = new List<string>();
 
-            var directoryPath = _fileProvider.MapPath(PluginLog.Folder + "Admin/PreConfiguredTemplates/");
+            var directoryPath = _fileProvider.MapPath(PluginDefaults.Folder + "Admin/PreConfiguredTemplates/");
 
             if (!_fileProvider.DirectoryExists(directoryPath))
             {

@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Validators
     {
         public PDFTemplateValidator(ILocalizationService localizationService)
         {
-            RuleFor(x => x.Name).NotEmpty().WithMessageAwait(localizationService.GetResourceAsync(Constants.m6a17));
+            RuleFor(x => x.Name).NotEmpty().WithMessageAwait(localizationService.GetResourceAsync(Constants.NameRequiredResourceKey));
         }
     }
 }

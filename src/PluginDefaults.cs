@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice;
 /// <summary>
 /// Represents the plug-in's names and folders
 /// </summary>
-public static class PluginLog
+public static class PluginDefaults
 {
     #region Constants
 
