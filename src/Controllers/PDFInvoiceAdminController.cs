@@ -179,7 +179,7 @@ public class PDFInvoiceAdminController : BaseAdminController
 
         return templateHtml;
     }
-    private string GetLocalizedPath(string viewName)
+    private string GetViewPath(string viewName)
     {
 
         return "~/Plugins/MelveVo.PDFInvoice/Areas/PDFInvoice/Views/Admin/" + viewName + ".cshtml";
@@ -235,7 +235,7 @@ public class PDFInvoiceAdminController : BaseAdminController
 
         await CheckLicenceAndPdfService();
 
-        return View(GetLocalizedPath("List"), model);
+        return View(GetViewPath("List"), model);
     }
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -261,7 +261,7 @@ public class PDFInvoiceAdminController : BaseAdminController
 
         await CheckLicenceAndPdfService();
 
-        return View(GetLocalizedPath("Create"), model);
+        return View(GetViewPath("Create"), model);
     }
     [HttpPost]
     [ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -277,7 +277,7 @@ public class PDFInvoiceAdminController : BaseAdminController
             {
                 ErrorNotification(errorMessage);
                 model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(model, null);
-                return View(GetLocalizedPath("Create"), model);
+                return View(GetViewPath("Create"), model);
             }
 
             //sanitize the html so it cannot connect to the outside through js or images or anything that can call the outside. 
@@ -311,7 +311,7 @@ public class PDFInvoiceAdminController : BaseAdminController
         }
 
         model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(model, null);
-        return View(GetLocalizedPath("Create"), model);
+        return View(GetViewPath("Create"), model);
     }
 
     #region Edit
@@ -327,7 +327,7 @@ public class PDFInvoiceAdminController : BaseAdminController
 
         await CheckLicenceAndPdfService();
 
-        return View(GetLocalizedPath("Edit"), model);
+        return View(GetViewPath("Edit"), model);
     }
     [HttpPost]
     [ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -347,7 +347,7 @@ public class PDFInvoiceAdminController : BaseAdminController
             {
                 ErrorNotification(errorMessage);
                 model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(model, pdfTemplate);
-                return View(GetLocalizedPath("Edit"), model);
+                return View(GetViewPath("Edit"), model);
             }
 
             //sanitize the html so it cannot connect to the outside through js or images or anything that can call the outside.
@@ -381,7 +381,7 @@ public class PDFInvoiceAdminController : BaseAdminController
         }
 
         model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(model, pdfTemplate);
-        return View(GetLocalizedPath("Edit"), model);
+        return View(GetViewPath("Edit"), model);
     }
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -463,7 +463,7 @@ public class PDFInvoiceAdminController : BaseAdminController
 
         // Reload the create view with populated model
         model = await _PDFTemplateFactory.PreparePDFTemplateModelAsync(model, null);
-        return View(GetLocalizedPath("Create"), model);
+        return View(GetViewPath("Create"), model);
     }
     #endregion
 
@@ -627,13 +627,13 @@ public class PDFInvoiceAdminController : BaseAdminController
                 if (shipment==null)
                 {
                    var ordertoloop =await _orderService.SearchOrdersAsync(storeId: pdfTemplate.StoreId, pageSize: 100);
-                    foreach(var loorder in ordertoloop)
+                    foreach(var loopOrder in ordertoloop)
                     {
-                        var tmpshipmentfortheorder = await _shipmentService.GetAllShipmentsAsync(orderId: loorder.Id, pageSize: 1);
+                        var tmpshipmentfortheorder = await _shipmentService.GetAllShipmentsAsync(orderId: loopOrder.Id, pageSize: 1);
                         shipment = tmpshipmentfortheorder.FirstOrDefault();
                         if (shipment != null)
                         {
-                            order = loorder;//we have to update the order so that the details are correct but the quantity is right
+                            order = loopOrder;//we have to update the order so that the details are correct but the quantity is right
                             break;
                         }
 

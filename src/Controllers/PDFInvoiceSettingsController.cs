@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
         {
             _notificationService.ErrorNotification(message, persistForTheNextRequest);
         }
-        private void PrepareSuccessNotification(string message, bool persistForTheNextRequest = true)
+        private void AddSuccessNotification(string message, bool persistForTheNextRequest = true)
         {
             _notificationService.SuccessNotification(message, persistForTheNextRequest);
         }
@@ -173,7 +173,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
             await _settingService.ClearCacheAsync();
             await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
             await _testDataPlugin.RefreshRegisterAsync();
-            PrepareSuccessNotification( await _localizationService.GetResourceAsync("Admin.Configuration.Updated"));
+            AddSuccessNotification( await _localizationService.GetResourceAsync("Admin.Configuration.Updated"));
             return await Configure();
         }
 
@@ -215,13 +215,13 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
             if (wkRequiresRestart)
             {
                 var message = await _localizationService.GetResourceAsync("Admin.PDFInvoice.Configuration.LibraryDownloadedSuccessfully");
-                PrepareSuccessNotification(message);
+                AddSuccessNotification(message);
                 _webHelper.RestartAppDomain();
             }
             else if (string.IsNullOrWhiteSpace(wkError) && string.IsNullOrWhiteSpace(tinyMCEError))
             {
                 var message = await _localizationService.GetResourceAsync("Admin.PDFInvoice.Configuration.OldLibraryDownloadedSuccessfully");
-                PrepareSuccessNotification(message);
+                AddSuccessNotification(message);
             }
             return RedirectToAction("Configure", "PDFInvoiceSettings", new { area = "Admin" });
         }
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Controllers
             }
             else
             {
-                PrepareSuccessNotification("Trial period has been renewed", true);
+                AddSuccessNotification("Trial period has been renewed", true);
             }
                 
 

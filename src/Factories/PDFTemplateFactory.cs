@@ -153,7 +153,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             model.AvailableDateFormats ??= new List<SelectListItem>();
             model.AvailableDateFormats.Clear();
             var currentDateFormat = model.DateFormat ?? string.Empty;
-            var defaultFormatItemInList = !string.IsNullOrEmpty(currentDateFormat) && !DateFormats.Any(format => format.Equals(currentDateFormat, StringComparison.Ordinal));
+            var isCustomFormat = !string.IsNullOrEmpty(currentDateFormat) && !DateFormats.Any(format => format.Equals(currentDateFormat, StringComparison.Ordinal));
 
             model.AvailableDateFormats.Add(new SelectListItem
             {
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             {
                 Value = CustomFormat,
                 Text = await _localizationService.GetResourceAsync("Plugins.FN.PDFInvoice.PDFTemplate.Fields.DateFormat.Custom"),
-                Selected = defaultFormatItemInList
+                Selected = isCustomFormat
             });
         }
 
@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             model.AvailablePhoneNumberFormats.Clear();
 
             var currentFormat = model.PhoneNumberFormat ?? string.Empty;
-            var defaultFormatItemInList = !string.IsNullOrEmpty(currentFormat) && !PhoneNumberFormats.Any(format => format.Equals(currentFormat, StringComparison.Ordinal));
+            var isCustomFormat = !string.IsNullOrEmpty(currentFormat) && !PhoneNumberFormats.Any(format => format.Equals(currentFormat, StringComparison.Ordinal));
 
             model.AvailablePhoneNumberFormats.Add(new SelectListItem
             {
@@ -227,7 +227,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             {
                 Value = CustomFormat,
                 Text = await _localizationService.GetResourceAsync("Plugins.FN.PDFInvoice.PDFTemplate.Fields.PhoneNumberFormat.Custom"),
-                Selected = defaultFormatItemInList
+                Selected = isCustomFormat
             });
         }
 
@@ -358,26 +358,26 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Factories
             else
             {
                 //parse body attribute
-                var (firstPart, lastPart) = TemplateHtmlParser.SplitBodyForEditing(model.HtmlTemplate);
-                model.HtmlTemplate = firstPart;
-                if (!string.IsNullOrEmpty(lastPart))
+                var (editableContent, bodyAttributes) = TemplateHtmlParser.SplitBodyForEditing(model.HtmlTemplate);
+                model.HtmlTemplate = editableContent;
+                if (!string.IsNullOrEmpty(bodyAttributes))
                 {
-                    model.BodyAttributes = lastPart;
+                    model.BodyAttributes = bodyAttributes;
                 }
 
-                var selectTemplateItemLabel = true;
+                var isFirstTemplate = true;
                 foreach (var preconfiguredTemplate in GetPreconfiguredTemplates())
                 {
                     model.AvailablePreconfiguredTemplates.Add(new SelectListItem
                     {
                         Text = preconfiguredTemplate,
                         Value = preconfiguredTemplate,
-                        Selected = selectTemplateItemLabel
+                        Selected = isFirstTemplate
                     });
                     
-                    if (selectTemplateItemLabel)
+                    if (isFirstTemplate)
                     {
-                        selectTemplateItemLabel = false;
+                        isFirstTemplate = false;
                     }
                 }
 

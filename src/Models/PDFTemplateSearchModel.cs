@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MelveVo.Plugin.Misc.PDFInvoice.Domain;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Web.Framework.Models;
 using Nop.Web.Framework.Mvc.ModelBinding;
@@ -11,7 +12,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Models
         {
             AvailableStores = new List<SelectListItem>();
             AvailableLanguages = new List<SelectListItem>();
-            SearchTemplateTypeId = 1;
+            SearchTemplateTypeId = (int)TemplateType.Invoice;
         }
 
         #region Properties
