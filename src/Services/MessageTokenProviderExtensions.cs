@@ -400,11 +400,11 @@ public static partial class MessageTokenProviderExtensions
 
         tokens.Add(new Token("Product.Quantity", orderItem.Quantity.ToString()));
 
-        var unitPriceInclTaxInCustomerCurrency = await priceFormatter.FormatPriceAsync(OrderItemAmount(orderItem.UnitPriceExclTax), true, currency, languageId, false);
-        tokens.Add(new Token("Product.UnitPriceExclTax", unitPriceInclTaxInCustomerCurrency));
-        var unitPriceExclTaxInCustomerCurrency = await priceFormatter.FormatPriceAsync(OrderItemAmount(orderItem.UnitPriceInclTax), true, currency, languageId, true);
-        tokens.Add(new Token("Product.UnitPriceInclTax", unitPriceExclTaxInCustomerCurrency));
-        tokens.Add(new Token("Product.UnitPrice", unitPriceExclTaxInCustomerCurrency));
+        var unitPriceExclTaxInCustomerCurrency = await priceFormatter.FormatPriceAsync(OrderItemAmount(orderItem.UnitPriceExclTax), true, currency, languageId, false);
+        tokens.Add(new Token("Product.UnitPriceExclTax", unitPriceExclTaxInCustomerCurrency));
+        var unitPriceInclTaxInCustomerCurrency = await priceFormatter.FormatPriceAsync(OrderItemAmount(orderItem.UnitPriceInclTax), true, currency, languageId, true);
+        tokens.Add(new Token("Product.UnitPriceInclTax", unitPriceInclTaxInCustomerCurrency));
+        tokens.Add(new Token("Product.UnitPrice", unitPriceInclTaxInCustomerCurrency));
 
         var priceExclTaxInCustomerCurrency = await priceFormatter.FormatPriceAsync(OrderItemAmount(orderItem.PriceExclTax), true, currency, languageId, false);
         tokens.Add(new Token("Product.PriceExclTax", priceExclTaxInCustomerCurrency));
@@ -481,7 +481,7 @@ public static partial class MessageTokenProviderExtensions
         var languageService = EngineContext.Current.Resolve<ILanguageService>();
 
         //shipment creation date in the customer time zone
-        var createdOnToken = string.Empty;
+        var createdOnStr = string.Empty;
         var order = await orderService.GetOrderByIdAsync(shipment.OrderId);
         if (order != null)
         {
@@ -492,10 +492,10 @@ public static partial class MessageTokenProviderExtensions
                     .ConvertToUserTime(shipment.CreatedOnUtc, TimeZoneInfo.Utc, await dateTimeHelper.GetCustomerTimeZoneAsync(customer));
                 var language = await languageService.GetLanguageByIdAsync(languageId);
                 var culture = language != null ? new CultureInfo(language.LanguageCulture) : null;
-                createdOnToken = FormatDateTime(createdOn, dateFormat, culture, "D");
+                createdOnStr = FormatDateTime(createdOn, dateFormat, culture, "D");
             }
         }
-        tokens.Add(new Token("Shipment.CreatedOn", createdOnToken));
+        tokens.Add(new Token("Shipment.CreatedOn", createdOnStr));
 
         tokens.Add(new Token("Shipment.AdminComment", shipment.AdminComment ?? string.Empty));
     }

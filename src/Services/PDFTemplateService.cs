@@ -38,7 +38,7 @@ public class PDFTemplateService : IPDFTemplateService
     /// Gets all pdf templates.
     /// </summary>
     public virtual async Task<IPagedList<PDFTemplate>> GetAllPDFTemplatesAsync(List<int> pdfTypeIds = null, int storeId = 0,
-        int languageId = 0, int pageIndex = 0, int pageSize = 2147483646,
+        int languageId = 0, int pageIndex = 0, int pageSize = int.MaxValue - 1,
         bool showHidden = false)
     {
         if (pageSize == int.MaxValue)

@@ -346,9 +346,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                     templateSnapshot.AppendLine("TemplateEngine: LiquidNop... FoxNet Software Invoice");
                     templateSnapshot.AppendLine($"TemplateHtml: {(!string.IsNullOrWhiteSpace(pdfTemplate.HtmlTemplate) ? $"{pdfTemplate.HtmlTemplate.Length} chars" : "empty")}");
 
-                    var templateParts = TemplateHtmlParser.ValidateTemplateStructure(pdfTemplate.HtmlTemplate);
+                    var templateValidation = TemplateHtmlParser.ValidateTemplateStructure(pdfTemplate.HtmlTemplate);
 
-                    templateSnapshot.AppendLine($"TemplateParts: T={templateParts.Item1}; B={templateParts.Item2}");
+                    templateSnapshot.AppendLine($"TemplateParts: T={templateValidation.IsValid}; B={templateValidation.Message}");
 
                     await LogDebugAsync(templateSnapshot.ToString());
                 }
@@ -419,7 +419,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                     renderedHtml,
                     productRowTemplate);
 
-                var allowCustomLiquidNoteTokens = false;
+                var productRowTokensCaptured = false;
                 var productRowTokens = new List<Token>();
                 var individualProductRows = new StringBuilder();
                 var renderedProductRowsCount = 0;
@@ -457,9 +457,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                             individualProductRows.AppendLine(renderedProductRow);
                             renderedProductRowsCount++;
 
-                            if (!allowCustomLiquidNoteTokens)
+                            if (!productRowTokensCaptured)
                             {
-                                allowCustomLiquidNoteTokens = true;
+                                productRowTokensCaptured = true;
                                 productRowTokens.AddRange(
                                     productRowOiTokens.Skip(messageTokens.Count));
                             }
@@ -491,9 +491,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
                             individualProductRows.AppendLine(renderedProductRow);
                             renderedProductRowsCount++;
 
-                            if (!allowCustomLiquidNoteTokens)
+                            if (!productRowTokensCaptured)
                             {
-                                allowCustomLiquidNoteTokens = true;
+                                productRowTokensCaptured = true;
                                 productRowTokens.AddRange(
                                     productRowOiTokens.Skip(messageTokens.Count));
                             }
@@ -511,9 +511,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
 
                 if (_debugEnabled)
                 {
-                    var templateName = string.IsNullOrWhiteSpace(productRowTemplate) ? "<empty>" : $"{productRowTemplate.Length} chars";
+                    var productRowTemplateInfo = string.IsNullOrWhiteSpace(productRowTemplate) ? "<empty>" : $"{productRowTemplate.Length} chars";
 
-                    await LogDebugAsync($"RowMode: simple (TR); selectorTemplate={templateName}; renderedRows={renderedProductRowsCount}; changed={!ReferenceEquals(templateBeforeProductRows, renderedHtml)}");
+                    await LogDebugAsync($"RowMode: simple (TR); selectorTemplate={productRowTemplateInfo}; renderedRows={renderedProductRowsCount}; changed={!ReferenceEquals(templateBeforeProductRows, renderedHtml)}");
                 }
 
                 var noteRowTokens = new List<Token>();
@@ -764,9 +764,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
 
             pdfTemplate = await ResolveTemplateAsync(pdfTemplate, order, shipment, language);
 
-            var sanitizedHtml = await BuildInvoiceHtmlAsync(pdfTemplate, order, shipment, language, store, vendor);
-
-            return sanitizedHtml;
+            return await BuildInvoiceHtmlAsync(pdfTemplate, order, shipment, language, store, vendor);
         }
 
         /// <summary>

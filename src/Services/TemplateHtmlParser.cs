@@ -180,7 +180,7 @@ public static class TemplateHtmlParser
         @"<([a-z][a-z0-9-]*)\s[^>]*(?:\{ORDER_NOTES\}|\{ORDER_NOTE\})[^>]*>.*?</\1>",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     // Matches opening (empty group 1) and closing (group 1 = "/") table row tags
-    private static readonly Regex OpenOrCloseTdRegex = new(
+    private static readonly Regex OpenOrCloseTrRegex = new(
         @"<(/?)tr\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _emptyImgRegex = new(
@@ -258,7 +258,7 @@ public static class TemplateHtmlParser
             return null;
 
         int depth = 0;
-        for (Match m = OpenOrCloseTdRegex.Match(htmlContent, startIdx); m.Success; m = m.NextMatch())
+        for (Match m = OpenOrCloseTrRegex.Match(htmlContent, startIdx); m.Success; m = m.NextMatch())
         {
             depth += m.Groups[1].Value.Length == 0 ? 1 : -1;
             if (depth == 0)
@@ -364,8 +364,7 @@ public static class TemplateHtmlParser
             return htmlContent;
 
         // Regex to match img tags with empty or whitespace-only src attribute
-        var regex = _emptyImgRegex;
-        return regex.Replace(htmlContent, string.Empty);
+        return _emptyImgRegex.Replace(htmlContent, string.Empty);
     }
 
     /// <summary>
