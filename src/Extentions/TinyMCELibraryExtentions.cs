@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
 
         #endregion
 
-        private const long MaxScriptSizeBytes = 400_000;
+        private const long MinScriptSizeBytes = 400_000;
         private const string MinifiedScriptEnding = "}();";
 
         /// <summary>
@@ -41,18 +41,18 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var httpClientFactory = EngineContext.Current.Resolve<IHttpClientFactory>();
 
-            var WkHtmlPath = GetTinyMCELibPath();
+            var tinyMcePath = GetTinyMCELibPath();
 
             // Check if already present and replacefile is false
             string validationMessage = null;
-            if (!replacefile && ValidateTinyMCELibExists(fileProvider, WkHtmlPath, out validationMessage))
+            if (!replacefile && ValidateTinyMCELibExists(fileProvider, tinyMcePath, out validationMessage))
             {
                 return errorMessage;
             }
 
             var folder = fileProvider.Combine(fileProvider.MapPath(PluginDefaults.Folder), "temp");
             var fileName = "tinymce_8.2.0.zip";
-            var logFile = fileProvider.Combine(folder, fileName);
+            var zipFilePath = fileProvider.Combine(folder, fileName);
             var sb = new System.Text.StringBuilder();
 
             sb.AppendLine($"Temp Directory: {folder}, ZipFile = {fileName}");
@@ -68,21 +68,21 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
                     fileProvider.CreateDirectory(folder);
                 }
 
-                sb.AppendLine($"Download TinyMCELibrary from '{logFile}'");
+                sb.AppendLine($"Download TinyMCELibrary from '{zipFilePath}'");
 
                 // Asynchronously download file as byte array
                 var client = httpClientFactory.CreateClient(NopHttpDefaults.DefaultHttpClient);
                 var fileBytes = await client.GetByteArrayAsync("https://download.tiny.cloud/tinymce/community/" + fileName);
                 // Write bytes asynchronously to the file
-                await using (var fs = new FileStream(logFile, FileMode.Create))
+                await using (var fs = new FileStream(zipFilePath, FileMode.Create))
                 {
                     await fs.WriteAsync(fileBytes);
                 }
 
-                sb.AppendLine($"Extracting library to '{logFile}'");
+                sb.AppendLine($"Extracting library to '{zipFilePath}'");
 
                 // Extract zip to target folder
-                using var archive = ZipFile.OpenRead(logFile);
+                using var archive = ZipFile.OpenRead(zipFilePath);
                 foreach (var entry in archive.Entries)
                 {
                     sb.AppendLine($" ---> Processing: '{entry.FullName}'");
@@ -96,39 +96,39 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
                         throw new InvalidDataException($"❌ Invalid Path: {entry.FullName} inside zip archive.");
 
 
-                    var fileName2 = entry.FullName;
-                    var wkhtmlPath2 = folder;
-                    if (fileName2.Contains('/'))
+                    var entryFileName = entry.FullName;
+                    var entryFolder = folder;
+                    if (entryFileName.Contains('/'))
                     {
-                        var splitedFileName = fileName2.Split('/');
+                        var splitedFileName = entryFileName.Split('/');
                         foreach (var subpath in splitedFileName.Take(splitedFileName.Length - 1))
                         {
-                            wkhtmlPath2 = fileProvider.Combine(wkhtmlPath2, subpath);
-                            if (!fileProvider.DirectoryExists(wkhtmlPath2))
+                            entryFolder = fileProvider.Combine(entryFolder, subpath);
+                            if (!fileProvider.DirectoryExists(entryFolder))
                             {
-                                fileProvider.CreateDirectory(wkhtmlPath2);
+                                fileProvider.CreateDirectory(entryFolder);
                             }
                         }
-                        fileName2 = splitedFileName.Last();
+                        entryFileName = splitedFileName.Last();
                     }
 
 
-                    sb.AppendLine($"FileName: {fileName2}");
+                    sb.AppendLine($"FileName: {entryFileName}");
 
                     // Extract to a temp file
-                    var tempFilePath = fileProvider.Combine(wkhtmlPath2, fileName2);
-                    var additionalFilePath = tempFilePath + ".6090591"; 
+                    var targetPath = fileProvider.Combine(entryFolder, entryFileName);
+                    var downloadedPath = targetPath + ".6090591"; 
 
 
-                    entry.ExtractToFile(additionalFilePath, true);
+                    entry.ExtractToFile(downloadedPath, true);
                     // Overwrite destination file
-                    File.Move(additionalFilePath, tempFilePath, true);
+                    File.Move(downloadedPath, targetPath, true);
                 }
 
                 sb.AppendLine("Remove zip file.");
-                if (fileProvider.FileExists(logFile))
+                if (fileProvider.FileExists(zipFilePath))
                 {
-                    fileProvider.DeleteFile(logFile);
+                    fileProvider.DeleteFile(zipFilePath);
                     sb.AppendLine($"Zip file tome file removed successfully.");
                 }
 
@@ -154,12 +154,12 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
         /// <summary>
         /// Validates the TinyMCE script file.
         /// </summary>
-        private static bool ValidateTinyMCELibExists(INopFileProvider fileProvider, string directoryPath, out string? message)
+        private static bool ValidateTinyMCELibExists(INopFileProvider fileProvider, string filePath, out string? message)
         {
             message = null;
 
             // check if file exists
-            if (!fileProvider.FileExists(directoryPath))
+            if (!fileProvider.FileExists(filePath))
             {
                 message = "❌ File does not exist or is not a file.";
                 return false;
@@ -168,10 +168,10 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
             try
             {
                 // Check file size first
-                var fileSize = fileProvider.FileLength(directoryPath);
-                if (fileSize < MaxScriptSizeBytes)
+                var fileSize = fileProvider.FileLength(filePath);
+                if (fileSize < MinScriptSizeBytes)
                 {
-                    message = $"❌ File is too small ({fileSize} bytes, expected > {MaxScriptSizeBytes} bytes).";
+                    message = $"❌ File is too small ({fileSize} bytes, expected > {MinScriptSizeBytes} bytes).";
                     return false;
                 }
 
@@ -180,7 +180,7 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Extentions
                 byte[] buffer = new byte[tailSize];
                 int totalRead = 0;
 
-                using (var fs = new FileStream(directoryPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.Seek(-buffer.Length, SeekOrigin.End);
                     int r;

@@ -32,9 +32,7 @@ public partial class HtmlSanitizationHelper
             return html;
         
         var sanitizer = GetHtmlSanitizer();
-        var result = sanitizer.SanitizeDocument(html);
-        
-        return result;
+        return sanitizer.SanitizeDocument(html);
     }
     
     /// <summary>

@@ -140,10 +140,10 @@ public partial class NopStartup : INopStartup {
 
     private static void WriteDebug(StringBuilder log) {
         try {
-            var _pdfInvoiceSettings = EngineContext.Current.Resolve<PDFInvoiceSettings>();
+            var pdfInvoiceSettings = EngineContext.Current.Resolve<PDFInvoiceSettings>();
 
-            if (_pdfInvoiceSettings.showDebugInfo) {
-                var logger = new ZENDATRALogger(_pdfInvoiceSettings.showDebugInfo);
+            if (pdfInvoiceSettings.showDebugInfo) {
+                var logger = new ZENDATRALogger(pdfInvoiceSettings.showDebugInfo);
                 logger.LogMessageAsync(log.ToString()).Wait();
             }
         }
