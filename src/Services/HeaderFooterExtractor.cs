@@ -27,8 +27,8 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
             try
             {
                 IHtmlDocument htmlDocument = new HtmlParser().ParseDocument(bodyHtml);
-                IElement headerElement = htmlDocument.GetElementById("pdf-page-header");
-                IElement footerElement = htmlDocument.GetElementById("pdf-page-footer");
+                IElement headerElement = htmlDocument.GetElementById(HeaderMarkerId);
+                IElement footerElement = htmlDocument.GetElementById(FooterMarkerId);
                 if (headerElement == null && footerElement == null)
                 {
                     return extractResult;
@@ -111,7 +111,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
 			{
 				return bodyHtml;
 			}
-		}private static string BuildPageOverlay(string styles, string regionOuterHtml, bool isHeader, int regionHeightMm)
+		}
+
+        private static string BuildPageOverlay(string styles, string regionOuterHtml, bool isHeader, int regionHeightMm)
         {
             int mm = ((regionHeightMm <= 0) ? 10 : regionHeightMm);
             StringBuilder stringBuilder = new StringBuilder();
@@ -138,7 +140,9 @@ namespace MelveVo.Plugin.Misc.PDFInvoice.Services
 			if (string.IsNullOrEmpty(regionHtml)) return false;
 			return ContainsFieldId(regionHtml, "pdfPage")
 				|| ContainsFieldId(regionHtml, "pdfTotal");
-		}private static bool ContainsFieldId(string html, string id)
+		}
+
+		private static bool ContainsFieldId(string html, string id)
 		{
 			return html.IndexOf("id=\"" + id + "\"", StringComparison.OrdinalIgnoreCase) >= 0
 				|| html.IndexOf("id='" + id + "'", StringComparison.OrdinalIgnoreCase) >= 0
